@@ -1,6 +1,7 @@
 namespace BeastXtreamPlayer.Tests;
 
 // The rules that browsing and saving rest on: countries, natural order, search, settings, cache.
+[Collection("settings file")]
 public class RuleTests
 {
     [Theory]
