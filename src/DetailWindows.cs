@@ -148,6 +148,14 @@ internal abstract class DetailBase : Window
         if (img != null) Poster.Source = img;
     }
 
+    /// <summary>What the list entry already knows, shown until the details come.</summary>
+    protected void ShowEntry(Channel c)
+    {
+        Meta.Text = Join(c.Year, c.Group, Rating(c.Rating));
+        Plot.Text = c.Plot;
+        SetPoster(c.Logo);
+    }
+
     protected void SetHero(string url)
     {
         var img = Util.Picture(url, 780);

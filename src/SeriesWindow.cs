@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Markup;
 using System.Windows.Media;
 using static BeastXtreamPlayer.Xtream;
 
@@ -25,6 +26,75 @@ internal sealed class SeriesWindow : DetailBase
     /// "a:ep:7".
     /// </summary>
     private string EpKey(Episode e) => _src.Id + ":ep:" + e.Id;
+
+    /// <summary>An episode row: thumbnail, number, title, duration or resume point, and a bar once started.</summary>
+    private static readonly DataTemplate RowTemplate = (DataTemplate)XamlReader.Parse("""
+        <DataTemplate xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation"
+                      xmlns:x="http://schemas.microsoft.com/winfx/2006/xaml">
+            <Grid Margin="0,4">
+                <Grid.ColumnDefinitions>
+                    <ColumnDefinition Width="Auto"/>
+                    <ColumnDefinition Width="36"/>
+                    <ColumnDefinition Width="*"/>
+                </Grid.ColumnDefinitions>
+                <Image x:Name="Thumb" Source="{Binding Thumb}" Width="112" Height="63" Margin="0,0,10,0" Stretch="UniformToFill"/>
+                <TextBlock Grid.Column="1" Text="{Binding Number}" FontSize="15" Opacity="0.6" VerticalAlignment="Center"/>
+                <StackPanel Grid.Column="2" VerticalAlignment="Center">
+                    <TextBlock Text="{Binding Title}" FontSize="13.5" FontWeight="SemiBold" TextTrimming="CharacterEllipsis"/>
+                    <TextBlock Text="{Binding Sub}" FontSize="12" Opacity="0.7" Margin="0,2,0,0"/>
+                    <ProgressBar Value="{Binding Progress}" Maximum="100" Height="3" Margin="0,4,0,0" BorderThickness="0"/>
+                </StackPanel>
+            </Grid>
+            <DataTemplate.Triggers>
+                <DataTrigger Binding="{Binding HasThumb}" Value="False">
+                    <Setter TargetName="Thumb" Property="Visibility" Value="Collapsed"/>
+                </DataTrigger>
+            </DataTemplate.Triggers>
+        </DataTemplate>
+        """);
+
+    public SeriesWindow(SourceConfig src, Channel series, Dictionary<string, long> progress) : base(series.Name)
+    {
+        _src = src;
+        _series = series;
+        _progress = progress;
+        Width = 760;
+        Height = 700;
+
+        _seasonBox = new ComboBox { Width = 160, Margin = new Thickness(0, 0, 12, 0) };
+        _status = new TextBlock { Foreground = Res("MutedBrush"), VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
+        _list = new ListBox
+        {
+            ItemTemplate = RowTemplate,
+            Background = Res("Panel2Brush"),
+            Foreground = Res("TextBrush"),
+            BorderThickness = new Thickness(0),
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
+            Margin = new Thickness(20, 8, 20, 20),
+        };
+        ScrollViewer.SetHorizontalScrollBarVisibility(_list, ScrollBarVisibility.Disabled);
+        _seasonBox.SelectionChanged += SeasonBox_SelChanged;
+        _list.MouseDoubleClick += List_DoubleClick;
+        _list.KeyDown += List_KeyDown;
+        Loaded += Detail_Loaded;
+
+        // The head over the backdrop, then the season picker and its status, then the episodes.
+        var picker = new DockPanel { Margin = new Thickness(20, 16, 20, 0) };
+        picker.Children.Add(_seasonBox);
+        picker.Children.Add(_status);
+        var body = new Grid();
+        body.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        body.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        body.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        Grid.SetRow(picker, 1);
+        Grid.SetRow(_list, 2);
+        body.Children.Add(Head);
+        body.Children.Add(picker);
+        body.Children.Add(_list);
+        Root.Children.Add(body);
+
+        ShowEntry(series);
+    }
 
     private async Task LoadAsync()
     {
