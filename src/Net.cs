@@ -26,7 +26,9 @@ internal static class Net
             last?.Dispose();
             using var req = new HttpRequestMessage(HttpMethod.Get, url);
             req.Headers.TryAddWithoutValidation("User-Agent", agent);
-            last = await Http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+            // The client's own time-out ends in a cancellation too; only the caller's is silent.
+            try { last = await Http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false); }
+            catch (TaskCanceledException) when (!ct.IsCancellationRequested) { throw new TimeoutException("The server did not answer in time."); }
             if (last.IsSuccessStatusCode) return (last, agent);
         }
         var code = last!.StatusCode;

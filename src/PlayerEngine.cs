@@ -40,7 +40,9 @@ public sealed class PlayerEngine : IDisposable
     {
         Core.Initialize();
         _vlc = new LibVLC("--no-video-title-show");
-        Mp = new MediaPlayer(_vlc);
+        // libvlc's own video window then lets clicks, the wheel and keys through to the hosted
+        // panel and the main window, which act on them.
+        Mp = new MediaPlayer(_vlc) { EnableMouseInput = false, EnableKeyInput = false };
         Mp.Buffering += (_, e) =>
         {
             if (e.Cache < 100) Raise(PState.Buffering, (int)e.Cache);
