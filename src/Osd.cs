@@ -14,6 +14,8 @@ internal sealed class Osd : Window
 {
     readonly TextBlock _text;
     readonly DispatcherTimer _hide = new();
+    [System.Runtime.InteropServices.DllImport("user32.dll")] static extern int GetWindowLong(IntPtr hwnd, int index);
+    [System.Runtime.InteropServices.DllImport("user32.dll")] static extern int SetWindowLong(IntPtr hwnd, int index, int value);
 
     public Osd(Window owner)
     {
@@ -23,6 +25,9 @@ internal sealed class Osd : Window
         // The window never takes focus or clicks, so keys and mouse keep going to the player
         // window underneath.
         ShowInTaskbar = false; ShowActivated = false; Focusable = false; IsHitTestVisible = false;
+        // IsHitTestVisible only covers WPF; Windows itself hands a click on the pill on to the window
+        // below, and never activates this one, once it has WS_EX_TRANSPARENT and WS_EX_NOACTIVATE.
+        SourceInitialized += (_, _) => { var h = new System.Windows.Interop.WindowInteropHelper(this).Handle; SetWindowLong(h, -20, GetWindowLong(h, -20) | 0x20 | 0x08000000); };
         SizeToContent = SizeToContent.WidthAndHeight;
         Content = new Border { Background = new SolidColorBrush(Color.FromArgb(214, 13, 14, 19)), BorderBrush = new SolidColorBrush(Color.FromRgb(255, 122, 43)), BorderThickness = new Thickness(0, 0, 0, 3), CornerRadius = new CornerRadius(10), Padding = new Thickness(18, 10, 18, 10), Child = _text };
         // The timer fires once per Flash; stopping it in the tick keeps it from firing again.

@@ -146,9 +146,11 @@ public sealed class Settings
         }
     }
     static string FilePath => System.IO.Path.Combine(Dir, "settings.json");
+    bool _unreadable;   // settings.json is there but could not be read; Save keeps it first
 
     public static Settings Load()
     {
+        var unreadable = false;
         try
         {
             if (System.IO.File.Exists(FilePath))
@@ -163,10 +165,11 @@ public sealed class Settings
                 return s;
             }
         }
-        catch { }
+        catch { unreadable = true; }
         // A missing or unreadable file lands here. It starts at the newest version so the one-time
-        // resets never run on it, and the next Save replaces the unreadable file.
-        return new Settings { Version = 4, SidebarWidth = 440 };
+        // resets never run on it. The next Save keeps an unreadable file as settings.json.bad before
+        // it replaces it, and writes nothing while that file cannot be copied.
+        return new Settings { Version = 4, SidebarWidth = 440, _unreadable = unreadable };
     }
 
     // Written to a sibling and moved into place, so an interrupted write cannot leave a
@@ -175,6 +178,8 @@ public sealed class Settings
     {
         try
         {
+            if (_unreadable && System.IO.File.Exists(FilePath)) System.IO.File.Copy(FilePath, FilePath + ".bad", overwrite: true);
+            _unreadable = false;
             var tmp = FilePath + ".tmp";
             System.IO.File.WriteAllText(tmp, System.Text.Json.JsonSerializer.Serialize(this, Json));
             System.IO.File.Move(tmp, FilePath, overwrite: true);

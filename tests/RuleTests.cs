@@ -57,8 +57,13 @@ public class RuleTests
         File.WriteAllText(Path.Combine(Settings.Dir, "settings.json"), "{\"Version\":1,\"BufferSeconds\":10,\"SidebarWidth\":700}");
         var old = Settings.Load();
         Assert.Equal((0, 440.0, 4), (old.BufferSeconds, old.SidebarWidth, old.Version));
-        File.WriteAllText(Path.Combine(Settings.Dir, "settings.json"), "{ not json");
-        Assert.Equal(80, Settings.Load().Volume);
+        // One bad value gives defaults, and the first save keeps the unreadable file beside the new one.
+        var bad = "{\"Sources\":[{\"Name\":\"Home\"}],\"Volume\":\"loud\"}";
+        File.WriteAllText(Path.Combine(Settings.Dir, "settings.json"), bad);
+        var fresh = Settings.Load();
+        Assert.Equal(80, fresh.Volume);
+        fresh.Save();
+        Assert.Equal(bad, File.ReadAllText(Path.Combine(Settings.Dir, "settings.json.bad")));
     }
 
     [Fact]
